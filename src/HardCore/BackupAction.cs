@@ -1,4 +1,4 @@
-using HardCore.Debug;
+using static HardCore.Debug;
 
 namespace HardCore
 {

@@ -149,20 +149,19 @@ namespace HardCore
                 try
                 {
                     Debug.Log(Channel.BackupDepot, Debug.Level.Debug, "HardCore.BackupDepot.HistoryCleaner.CleanDirs -> Clean from " + historyRoot + " starting at " + minDeleteIndex);
-                    // RecursiveOff with both attribute flags lists every Older.* entry at this
-                    // level, whatever its read-only state.
+                    // RecursiveOff with both attribute flags and DirectoriesIncluded lists every
+                    // Older.* folder at this level, whatever its read-only state.
                     List<PathName> histories = BuildHelpers.CreateFileList(historyRoot.FullName + "*",
-                                                                           FileSearch.AttribReadOnly | FileSearch.RecursiveOff | FileSearch.AttribWriteable);
+                                                                           FileSearch.AttribReadOnly | FileSearch.RecursiveOff | FileSearch.AttribWriteable | FileSearch.DirectoriesIncluded);
                     foreach (PathName history in histories)
                     {
                         if (history.FullName.StartsWith(historyRoot.FullName, StringComparison.OrdinalIgnoreCase))
                         {
-                            // The suffix after "Older." must be a number; anything else makes
-                            // int.Parse throw, which this catch does not handle.
-                            int index = int.Parse(history.FullName.Substring(historyRoot.Length));
+                            // An entry whose suffix after "Older." is not a number is left alone.
                             // With a minimum of HistorySize + 1 = 6, Older.1 to Older.5 are kept
                             // and Older.6 and up are deleted.
-                            if (index >= minDeleteIndex)
+                            int index;
+                            if (int.TryParse(history.FullName.Substring(historyRoot.Length), out index) && index >= minDeleteIndex)
                             {
                                 Debug.Log(Channel.BackupDepot, Debug.Level.Debug, "HardCore.BackupDepot.HistoryCleaner.CleanDirs -> Deleting " + history.FullName);
                                 FileSys.ForceDeleteDirectory(history.FullName);
@@ -379,10 +378,9 @@ namespace HardCore
                             }
                             catch (UnauthorizedAccessException exception)
                             {
-                                // Searches the original argument, which for a pattern is the
-                                // pattern string; if that is not a directory, the search throws.
-                                string lockedfile = FileSys.FindLockedFile(pathname.FullName);
-                                PathName lockedPathName = lockedfile != null ? new PathName.File(lockedfile) : pathname;
+                                // Searches the folder being moved; a file is named itself.
+                                string lockedfile = name is PathName.Dir ? FileSys.FindLockedFile(name.FullName) : null;
+                                PathName lockedPathName = lockedfile != null ? new PathName.File(lockedfile) : name;
                                 Exception e = new Exception.BackupSourceLocked(lockedPathName,
                                                                                "Backup(Move) failed: Access to the path " + lockedPathName.FullName + " is denied.",
                                                                                exception);

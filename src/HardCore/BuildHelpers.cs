@@ -49,10 +49,11 @@ namespace HardCore
             {
                 process.StartInfo = procStartInfo;
                 process.Start();
-                // Stdout is read fully before stderr, so a child that fills the stderr pipe first
-                // can block both processes.
+                // Stderr is read alongside stdout, so a child that fills the stderr pipe first
+                // does not block both processes.
+                var stderrTask = process.StandardError.ReadToEndAsync();
                 stringout += process.StandardOutput.ReadToEnd();
-                stringerr += process.StandardError.ReadToEnd();
+                stringerr += stderrTask.Result;
                 process.Close();
             }
             Debug.Log(Channel.BuildHelpers, Debug.Level.Debug, "StandardOutput:\n" + stringout);

@@ -53,10 +53,9 @@ namespace HardCore
         {
             if (createDirectory)
             {
-                // Cuts at the last slash or backslash; a target with no separator gives -1 and
-                // Substring throws.
-                string directory = targetFile.Substring(0, targetFile.LastIndexOfAny("/\\".ToCharArray()));
-                if (!Directory.Exists(directory))
+                // Cuts at the last slash or backslash; a bare file name has no folder to make.
+                string directory = targetFile.Substring(0, Math.Max(0, targetFile.LastIndexOfAny("/\\".ToCharArray())));
+                if (directory.Length > 0 && !Directory.Exists(directory))
                     Directory.CreateDirectory(directory);
             }
             // File.Copy with overwrite fails on a read-only target, so its attributes are reset
@@ -129,9 +128,8 @@ namespace HardCore
             }
             foreach (FileInfo fileInfo in sourceDirInfo.GetFiles())
             {
-                // Paths are joined with a backslash, so the target layout follows Windows
-                // separators.
-                string targetPath = targetDirInfo.FullName + "\\" + fileInfo.Name;
+                // Paths are joined with the machine's separator.
+                string targetPath = targetDirInfo.FullName + Path.DirectorySeparatorChar + fileInfo.Name;
                 Debug.Log(Channel.FileSys, Debug.Level.Debug, "HardCore.FileSys.CopyDirectory -> " + fileInfo.FullName + " to " + targetPath);
                 // Overwrites read-only files already in the target, which matters when merging
                 // into an existing tree.
@@ -143,7 +141,7 @@ namespace HardCore
             // Copy sub directories
             if (recursive)
                 foreach (DirectoryInfo subDirInfo in sourceDirInfo.GetDirectories())
-                    CopyDirectory(subDirInfo.FullName, targetDirInfo.FullName + "\\" + subDirInfo.Name, copyParam, progress);
+                    CopyDirectory(subDirInfo.FullName, targetDirInfo.FullName + Path.DirectorySeparatorChar + subDirInfo.Name, copyParam, progress);
         }
 
         /// <summary>
@@ -216,8 +214,7 @@ namespace HardCore
         {
             if (!Directory.Exists(directory))
             {
-                // The message names ForceDeleteDirectory although this is FindLockedFile.
-                Exception e = new Exception.DirectoryNotFound("HardCore.FileSys.ForceDeleteDirectory -> Invalid directory " + directory);
+                Exception e = new Exception.DirectoryNotFound("HardCore.FileSys.FindLockedFile -> Invalid directory " + directory);
                 Debug.Log(Channel.FileSys, Debug.Level.Error, e.Message);
                 throw e;
             }

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 
-using HardCore.Debug;
+using static HardCore.Debug;
 
 namespace HardCore
 {

@@ -34,6 +34,16 @@ namespace HardCore
 		/// c:\dev\pro\x\abc.cs	matches 'x'
 		/// ie: Generally avoid this one, it looks at front adn end names...
 		/// </summary>
-		AnySubstring
+		AnySubstring,
+		/// <summary>
+		/// Case-insensitive match of the whole directory: the path is the directory
+		/// itself or lies below it.
+		/// </summary>
+		Full,
+		/// <summary>
+		/// Only lower-case the directory's name, and match when the path or a
+		/// directory it lies in has that name.
+		/// </summary>
+		NameMatch
 	}
 }
