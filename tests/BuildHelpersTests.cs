@@ -52,6 +52,16 @@ namespace HardCore.Tests
             Assert.Equal(new[] { "src/a.txt", "src/ro.txt", "src/sub/b.txt", "src/sub/link/f.txt" }, List("src/*.txt", FileSearch.JunctionsNone, exclusions));
         }
 
+        [Theory]
+        [InlineData("sub/DEEP", PathMatchStyle.RootStartsAt)]
+        [InlineData("s.b/d[e]+p", PathMatchStyle.RootStartsAtWithMeta)]
+        [InlineData("/Deep/", PathMatchStyle.AnySubstring)]
+        public void CreateFileListLeavesOutCallerExclusionsInEachStyle(string dir, PathMatchStyle style)
+        {
+            List<ExcludeDirData> exclusions = new List<ExcludeDirData> { new ExcludeDirData(new PathName.Dir(dir), style) };
+            Assert.Equal(new[] { "src/a.txt", "src/ro.txt", "src/sub/b.txt" }, List("src/*.txt", FileSearch.Default, exclusions));
+        }
+
         [Fact]
         public void ExecuteCommandSyncReturnsOutputElseErrorsWithoutBlocking()
         {
