@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -92,6 +93,32 @@ namespace HardCore.Tests
                 Thread.Sleep(100);
             string[] left = Directory.GetDirectories(history).Select(Path.GetFileName).OrderBy(name => name).ToArray();
             Assert.Equal(new[] { "Older.1", "Older.2", "Older.3", "Older.4", "Older.5", "Older.old", "Recent" }, left);
+        }
+
+        [Fact]
+        public void TheCleanerLogsAnOlderEntryItCannotDeleteAndTheProcessGoesOn()
+        {
+            string file = MakeFile("src.HC.BACKUP/Test/Older.6");
+            CleanerErrorListener listener = new CleanerErrorListener(file);
+            Trace.Listeners.Add(listener);
+            Register();
+            bool logged = listener.Logged.Wait(30000);
+            Trace.Listeners.Remove(listener);
+            Assert.True(logged);
+            Assert.True(File.Exists(file));
+        }
+
+        private class CleanerErrorListener : TraceListener
+        {
+            private readonly string path;
+            public readonly ManualResetEventSlim Logged = new ManualResetEventSlim();
+            public CleanerErrorListener(string path) { this.path = path; }
+            public override void Write(string message) { }
+            public override void WriteLine(string message)
+            {
+                if (message.Contains("CleanDirs -> Caught exception") && message.Contains(path))
+                    Logged.Set();
+            }
         }
 
         [Fact]

@@ -169,7 +169,10 @@ namespace HardCore
                         }
                     }
                 }
-                catch (HardCore.BackupDepot.Exception exception)
+                // Nothing may escape this thread: an entry that cannot be deleted, such as one in
+                // use or a file, ends the cleanup and is only logged.
+                catch (System.Exception exception) when (exception is HardCore.BackupDepot.Exception || exception is FileSys.Exception ||
+                                                         exception is IOException || exception is UnauthorizedAccessException)
                 {
                     Debug.Log(Channel.BackupDepot, Debug.Level.Error, "HardCore.BackupDepot.HistoryCleaner.CleanDirs -> Caught exception: " + exception.Message);
                 }
@@ -371,9 +374,9 @@ namespace HardCore
                                     File.Move(name.FullName, backupDest.FullName);
                                 }
                             }
-                            catch (IOException)
+                            catch (IOException exception)
                             {
-                                Exception e = new Exception.MoveDestAlreadyExists("HardCore.BackupDepot.Backup -> Move failed: dest " + backupDest + " already exists.");
+                                Exception e = new Exception.MoveDestAlreadyExists("HardCore.BackupDepot.Backup -> Move to dest " + backupDest + " failed: " + exception.Message, exception);
                                 throw e;
                             }
                             catch (UnauthorizedAccessException exception)

@@ -125,8 +125,9 @@ namespace HardCore
                 int returnIndex = rawStringList.IndexOfAny("\n\r".ToCharArray());
                 int length = returnIndex > 0 ? returnIndex : rawStringList.Length;
                 string pathString = rawStringList.Substring(0, length).Trim();
-                // dir prints this text when nothing matches; it is not a path.
-                if (!pathString.Equals("File Not Found", StringComparison.OrdinalIgnoreCase))
+                // dir /b /s lists full paths; any other line, such as "File Not Found" in the
+                // system's language, is the command's error text and not a path.
+                if (System.IO.Path.IsPathRooted(pathString))
                 {
                     // Anything that is not an existing file, such as a listed directory, is
                     // treated as a directory.
