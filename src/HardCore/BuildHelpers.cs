@@ -131,8 +131,7 @@ namespace HardCore
                 {
                     // Anything that is not an existing file, such as a listed directory, is
                     // treated as a directory.
-                    PathName addPathName = System.IO.File.Exists(pathString) ? (PathName)new PathName.File(pathString) :
-                                                                                (PathName)new PathName.Dir(pathString);
+                    PathName addPathName = System.IO.File.Exists(pathString) ? new PathName.File(pathString) : new PathName.Dir(pathString);
                     List<ExcludeDirData> matchingExcludeDirDatas = excludeDirDatas.FindAll(excludeDirData => addPathName.PathMatch(excludeDirData.dir, excludeDirData.pathMatchStyle));
                     if (matchingExcludeDirDatas.Count <= 0)
                     {
