@@ -210,8 +210,7 @@ namespace HardCore
         {
             if (!Directory.Exists(sourceRoot.FullName))
             {
-                Exception e = new Exception.InvalidRootDirectory("Invalid backup source directory: " + sourceRoot);
-                throw e;
+                throw new Exception.InvalidRootDirectory("Invalid backup source directory: " + sourceRoot);
             }
             foreach (BackupRoot backupRoot in backupRoots)
             {
@@ -223,13 +222,11 @@ namespace HardCore
                 }
                 if (backupRoot.SourceRoot.StartsWith(sourceRoot))
                 {
-                    Exception e = new Exception.RootDirectoryOverlap("New source root " + sourceRoot + " is a parent of existing source root " + backupRoot.SourceRoot);
-                    throw e;
+                    throw new Exception.RootDirectoryOverlap("New source root " + sourceRoot + " is a parent of existing source root " + backupRoot.SourceRoot);
                 }
                 if (sourceRoot.StartsWith(backupRoot.SourceRoot))
                 {
-                    Exception e = new Exception.RootDirectoryOverlap("Existing source root " + backupRoot.SourceRoot + " is a parent of new source root " + sourceRoot);
-                    throw e;
+                    throw new Exception.RootDirectoryOverlap("Existing source root " + backupRoot.SourceRoot + " is a parent of new source root " + sourceRoot);
                 }
             }
             try
@@ -282,8 +279,7 @@ namespace HardCore
             {
                 // Access denied while creating or moving the backup folders usually means one is
                 // still in use.
-                Exception e = new Exception.BackupDirectoriesLocked("Failed to move backup directories for " + sourceRoot + "\n" + exception.ToString(), exception);
-                throw e;
+                throw new Exception.BackupDirectoriesLocked("Failed to move backup directories for " + sourceRoot + "\n" + exception.ToString(), exception);
             }
         }
 
@@ -307,8 +303,7 @@ namespace HardCore
                 }
                 else
                 {
-                    Exception e = new Exception.BackupSourceNotFound("HardCore.BackupDepot.Backup -> File not found: " + pathname);
-                    throw e;
+                    throw new Exception.BackupSourceNotFound("HardCore.BackupDepot.Backup -> File not found: " + pathname);
                 }
             }
             else if (pathname is PathName.Dir)
@@ -319,8 +314,7 @@ namespace HardCore
                 }
                 else
                 {
-                    Exception e = new Exception.BackupSourceNotFound("HardCore.BackupDepot.Backup -> Directory not found: " + pathname);
-                    throw e;
+                    throw new Exception.BackupSourceNotFound("HardCore.BackupDepot.Backup -> Directory not found: " + pathname);
                 }
             }
             else if (pathname is PathName.Pattern)
@@ -376,18 +370,16 @@ namespace HardCore
                             }
                             catch (IOException exception)
                             {
-                                Exception e = new Exception.MoveDestAlreadyExists("HardCore.BackupDepot.Backup -> Move to dest " + backupDest + " failed: " + exception.Message, exception);
-                                throw e;
+                                throw new Exception.MoveDestAlreadyExists("HardCore.BackupDepot.Backup -> Move to dest " + backupDest + " failed: " + exception.Message, exception);
                             }
                             catch (UnauthorizedAccessException exception)
                             {
                                 // Searches the folder being moved; a file is named itself.
                                 string lockedfile = name is PathName.Dir ? FileSys.FindLockedFile(name.FullName) : null;
                                 PathName lockedPathName = lockedfile != null ? new PathName.File(lockedfile) : name;
-                                Exception e = new Exception.BackupSourceLocked(lockedPathName,
-                                                                               "Backup(Move) failed: Access to the path " + lockedPathName.FullName + " is denied.",
-                                                                               exception);
-                                throw e;
+                                throw new Exception.BackupSourceLocked(lockedPathName,
+                                                                       "Backup(Move) failed: Access to the path " + lockedPathName.FullName + " is denied.",
+                                                                       exception);
                             }
                             break;
                     }
